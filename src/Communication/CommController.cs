@@ -1,4 +1,4 @@
-using VelmetoElektronik.Communication;
+using VelbeFen.Communication;
 using TivaCUpdater.Updater.Data;
 using System;
 

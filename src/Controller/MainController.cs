@@ -12,7 +12,9 @@ using TivaCUpdater.Settings;
 using TivaCUpdater.Updater;
 using TivaCUpdater.Updater.Data;
 using TivaCUpdater.Updater.Model;
-using TivaCUpdater.Updater.Model.SharedMemory;
+using static TivaCUpdater.Updater.Model.SharedMemory;
+using FirmwareDescriptor = TivaCUpdater.Updater.Model.FirmwareDescriptor;
+using UpdateAgentDescriptor = TivaCUpdater.Updater.Model.UpdateAgentDescriptor;
 
 namespace TivaCUpdater.Controller
 {
@@ -62,12 +64,14 @@ namespace TivaCUpdater.Controller
                 //close and open the base connection
                 ConnController.InitBaseConnection();
                 // InitBaseConnection reports failure only through the status. Any status at or
-                // above StatusMessage stops initialisation here.
-                if (_mainModel.StatusModel.CurrentStatus >= Status.StatusMessage)
+                // above ErrorCategory stops initialisation here.
+                if (_mainModel.StatusModel.CurrentStatus >= Status.ErrorCategory)
                     return;
 
                 //scan all nodes to verify UA mode
                 ConnController.GetConnectedNodes();
+                if (_mainModel.StatusModel.CurrentStatus >= Status.ErrorCategory)
+                    return;
                 _mainModel.StatusModel.UpdateProgress = 20;
                 var nodesToPutInUa = new List<NodeModel>();
                 // Any node whose updater info cannot be read stops initialisation with
@@ -76,7 +80,7 @@ namespace TivaCUpdater.Controller
                 {
                     //update node data
                     _updCtrl.SelectNode(node.NodeID);
-                    if (_updCtrl.ReadUpdaterInfo() != UpdaterRetCode.Success)
+                    if (_updCtrl.ReadUpdaterInfo() != UpdaterRetCode.OK)
                     {
                         _mainModel.StatusModel.CurrentStatus = Status.NodeNotSupported;
                         return;
@@ -105,11 +109,13 @@ namespace TivaCUpdater.Controller
 
                     //scan all nodes and check for UA mode
                     ConnController.GetConnectedNodes();
+                    if (_mainModel.StatusModel.CurrentStatus >= Status.ErrorCategory)
+                        return;
                     _mainModel.StatusModel.UpdateProgress = 70;
                     foreach (var node in _mainModel.Nodes)
                     {
                         _updCtrl.SelectNode(node.NodeID);
-                        if (_updCtrl.ReadUpdaterInfo() != UpdaterRetCode.Success)
+                        if (_updCtrl.ReadUpdaterInfo() != UpdaterRetCode.OK)
                         {
                             _mainModel.StatusModel.CurrentStatus = Status.NodeNotSupported;
                             return;
@@ -171,14 +177,14 @@ namespace TivaCUpdater.Controller
             // UpdateBinFwDescriptor below is reached only after both the lookup and the
             // verification succeed.
             _updCtrl.UpdaterInfo.InvalidateBinFwDescriptor();
-            UpdaterRetCode r;
+            FirmwareRetCode r;
             // The out parameter always replaces _fwData, even when the lookup fails. Any earlier
             // selection is lost, and CheckHelpFiles has to allow for null.
             r = FirmwareController.GetLatestCompatibleFirmware(productCode, buildVariant, _updCtrl.UpdaterInfo.MemMap, out _fwData);
-            if (r != UpdaterRetCode.Success)
+            if (r != FirmwareRetCode.OK)
                 return false;
             r = FirmwareController.VerifyFirmware(_fwData, _updCtrl.UpdaterInfo.MemMap);
-            if (r != UpdaterRetCode.Success)
+            if (r != FirmwareRetCode.OK)
                 return false;
             _updCtrl.UpdaterInfo.UpdateBinFwDescriptor(_fwData.FirmwareDescr);
             syncFileFWDecriptorDataToUI(_mainModel.FileFirmwareDescriptor, _fwData.FirmwareDescr);
@@ -239,9 +245,9 @@ namespace TivaCUpdater.Controller
                 if (node.CurrentStatus != NodeStatus.UpdateSuccessful)
                 {
                         updateErrorOccured = true;
-                        // The enum cast maps by numeric value, so each failing NodeStatus needs a
-                        // Status member with the same value. Only the last failing node's code is
-                        // reported, and the loop still goes on to update the remaining nodes.
+                        // The enum cast maps by numeric value: Status holds the update-failed codes
+                        // of NodeStatus under the same numbers. Only the last failing node's code
+                        // is reported, and the loop still goes on to update the remaining nodes.
                         lastUpdateError = (Status)node.CurrentStatus;
                 }
             }
@@ -262,7 +268,7 @@ namespace TivaCUpdater.Controller
             foreach (var node in _mainModel.Nodes)
             {
                 _updCtrl.SelectNode(node.NodeID);
-                if (_updCtrl.ReadUpdaterInfo() != UpdaterRetCode.Success)
+                if (_updCtrl.ReadUpdaterInfo() != UpdaterRetCode.OK)
                 {
                     _mainModel.StatusModel.CurrentStatus = Status.NodeNotSupported;
                     return;
@@ -314,7 +320,7 @@ namespace TivaCUpdater.Controller
                 foreach (var node in _mainModel.Nodes)
                 {
                     _updCtrl.SelectNode(node.NodeID);
-                    if (_updCtrl.ReadUpdaterInfo() != UpdaterRetCode.Success)
+                    if (_updCtrl.ReadUpdaterInfo() != UpdaterRetCode.OK)
                     {
                         _mainModel.StatusModel.CurrentStatus = Status.NodeNotSupported;
                         return;
@@ -343,7 +349,7 @@ namespace TivaCUpdater.Controller
             // The mode is shown on the node before the result is checked, so the UI reflects
             // whatever was read, even on failure.
             syncSingleNodeDeviceMode(node, devMode);
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_DevModeError;
                 return;
@@ -356,7 +362,7 @@ namespace TivaCUpdater.Controller
 
             //Verify firmware version
             r = _updCtrl.PreUpdateFwVersionCheck(_fwData);
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_InvalidFwVersion;
                 return;
@@ -364,7 +370,7 @@ namespace TivaCUpdater.Controller
 
             //Erase FLASH
             r = _updCtrl.EraseFirmware();
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_EraseError;
                 return;
@@ -372,7 +378,7 @@ namespace TivaCUpdater.Controller
 
             //Download firmware
             r = _updCtrl.ProgramFirmware(_fwData);
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_ProgramError;
                 return;
@@ -383,7 +389,7 @@ namespace TivaCUpdater.Controller
             // Synced before the result check, so the UI shows whatever UpdaterInfo holds even if
             // the read failed.
             syncSingleNodeData(node, _updCtrl.UpdaterInfo);
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_UpdaterInfoError;
                 return;
@@ -391,7 +397,7 @@ namespace TivaCUpdater.Controller
 
             //Sign firmware
             r = _updCtrl.SignFirmware();
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_SignFwError;
                 return;
@@ -400,21 +406,21 @@ namespace TivaCUpdater.Controller
             //Update UI
             r = _updCtrl.ReadUpdaterInfo();
             syncSingleNodeData(node, _updCtrl.UpdaterInfo);
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_UpdaterInfoError;
                 return;
             }
             //Clear reset cause flags
             r = _updCtrl.ClearResetCauseFlags();
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_ClrRstCauseFlagsError;
                 return;
             }
 
             r = _updCtrl.ReadInfoFlags();
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_InfoFlagsError; ;
                 return;
@@ -433,7 +439,7 @@ namespace TivaCUpdater.Controller
 
             //restore all default params
             var r = _updCtrl.RestoreAllDefParams();
-            if (r != UpdaterRetCode.Success)
+            if (r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_LoadDefaultsError;
                 return;
@@ -448,7 +454,7 @@ namespace TivaCUpdater.Controller
 
             //erase the EEPROM marker
             var r = _updCtrl.EraseEepromMarker();
-            if(r != UpdaterRetCode.Success)
+            if(r != UpdaterRetCode.OK)
             {
                 node.CurrentStatus = NodeStatus.UpdateFailed_LoadDefaultsError;
                 return;

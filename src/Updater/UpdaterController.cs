@@ -7,6 +7,8 @@ using TivaCUpdater.FirmwareBinary;
 using TivaCUpdater.Utils;
 using TivaCUpdater.Updater.Model;
 using TivaCUpdater.Updater.Data;
+using FirmwareDescriptor = TivaCUpdater.Updater.Model.FirmwareDescriptor;
+using UpdateAgentDescriptor = TivaCUpdater.Updater.Model.UpdateAgentDescriptor;
 using TivaCUpdater.Communication;
 
 namespace TivaCUpdater.Updater
@@ -681,10 +683,10 @@ namespace TivaCUpdater.Updater
                 {
                     // Little-endian packing: bytes 0x78, 0x56, 0x34, 0x12 become the dword
                     // 0x12345678.
-                    UInt32 dword = (UInt32)(fwBlock.Data[fwBlockOffset + i + 0] << 0 |
-                                            fwBlock.Data[fwBlockOffset + i + 1] << 8 |
-                                            fwBlock.Data[fwBlockOffset + i + 2] << 16 |
-                                            fwBlock.Data[fwBlockOffset + i + 3] << 24);
+                    UInt32 dword = (UInt32)(fwBlock.Data[(int)fwBlockOffset + i + 0] << 0 |
+                                            fwBlock.Data[(int)fwBlockOffset + i + 1] << 8 |
+                                            fwBlock.Data[(int)fwBlockOffset + i + 2] << 16 |
+                                            fwBlock.Data[(int)fwBlockOffset + i + 3] << 24);
                     commRetCode = _updCommCtrl.WriteFirmwareBufferDword(dword, fwBlock.IsEncrypted);
                     if (commRetCode == CommRetCode.SDO_ABORT)
                     {
@@ -704,10 +706,10 @@ namespace TivaCUpdater.Updater
                 UInt32 crc = 0;
                 for (int i = 0; i < txLen; i = i + 4)
                 {
-                    UInt32 dword = (UInt32)(fwBlock.Data[fwBlockOffset + i + 0] << 0 |
-                                            fwBlock.Data[fwBlockOffset + i + 1] << 8 |
-                                            fwBlock.Data[fwBlockOffset + i + 2] << 16 |
-                                            fwBlock.Data[fwBlockOffset + i + 3] << 24);
+                    UInt32 dword = (UInt32)(fwBlock.Data[(int)fwBlockOffset + i + 0] << 0 |
+                                            fwBlock.Data[(int)fwBlockOffset + i + 1] << 8 |
+                                            fwBlock.Data[(int)fwBlockOffset + i + 2] << 16 |
+                                            fwBlock.Data[(int)fwBlockOffset + i + 3] << 24);
                     crc ^= dword;
                 }
                 // Program the firmware buffer
@@ -879,7 +881,7 @@ namespace TivaCUpdater.Updater
             commRetCode = _updCommCtrl.WriteEeprom(0x0001, 0x0000);
             if (commRetCode != CommRetCode.OK)
             {
-                Log.Error("UpdaterController> Failed to read the password status (" + EnumUtils.GetEnumDescription(commRetCode) + ")");
+                Log.Error("UpdaterController> Failed to erase the EEPROM marker (" + EnumUtils.GetEnumDescription(commRetCode) + ")");
                 return UpdaterRetCode.COMM_ERR;
             }
             Log.Information("UpdaterController> Successfully erased EEPROM marker");

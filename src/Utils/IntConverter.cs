@@ -30,12 +30,12 @@ namespace TivaCUpdater.Utils
             return (UInt32)((((UInt32)w1) << 16) | w0);
         }
 
-        public static string HexUInt16String(UInt16 value)
+        public static string HexUInt16String(this UInt16 value)
         {
             return ("0x" + value.ToString("X4"));
         }
 
-        public static string HexUInt32String(UInt32 value)
+        public static string HexUInt32String(this UInt32 value)
         {
             return ("0x" + value.ToString("X8"));
         }

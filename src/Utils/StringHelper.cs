@@ -14,13 +14,13 @@ public static class StringHelper
 
         switch (variant)
         {
-            case FwVersionVariant.MainFw:
+            case FwVersionVariant.Major:
                 {
                     return $"v{version}";
                 }
 
-            case FwVersionVariant.BootloaderFw:
-            case FwVersionVariant.GatewayFw:
+            case FwVersionVariant.MajorMinor:
+            case FwVersionVariant.Unknown:
             default:
                 {
                     // High byte goes before the dot and low byte after it, padded to two digits,

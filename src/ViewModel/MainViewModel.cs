@@ -51,6 +51,7 @@ namespace TivaCUpdater.ViewModel
 
             WindowLoadedCommand = new AsyncDelegateCommand(WindowLoaded);
             UpdateClickedCommand = new AsyncDelegateCommand(UpdateClicked);
+            MinimizeButtonClickCommand = new AsyncDelegateCommand(MinimizeButtonClick);
             CheckHelpFilesCommand = new AsyncDelegateCommand(CheckHelpFiles);
             OpenHelpClickCommand = new AsyncDelegateCommand(OpenHelp);
             OpenReadmeClickCommand = new AsyncDelegateCommand(OpenReadme);
@@ -152,6 +153,14 @@ namespace TivaCUpdater.ViewModel
             await Task.Run(() =>
             {
                 mainController.UpdateDevices(false);
+            });
+        }
+
+        private async Task MinimizeButtonClick(object sender)
+        {
+            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
+            {
+                System.Windows.Application.Current.MainWindow.WindowState = System.Windows.WindowState.Minimized;
             });
         }
 

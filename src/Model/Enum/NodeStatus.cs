@@ -18,11 +18,6 @@ namespace TivaCUpdater.Model.Enum
 
         [Description("Error Category")] ErrorCategory = 0x100,
         [Description("Update failed Category")] UpdateFailedCategory = 0x200,
-        /// <summary>
-        /// These are written in decimal: 513 is 0x201 and 522 is 0x20A. From 515 on, Status uses
-        /// different numbers for the same names, so a numeric cast between the two enums would show
-        /// the wrong message.
-        /// </summary>
         [Description("Update failed: couldn't get Device Mode")] UpdateFailed_DevModeError = 513,
         [Description("Update failed: Device not in Update Agent")] UpdateFailed_DevNotInUa = 514,
         [Description("Update failed: invalid FW Version")] UpdateFailed_InvalidFwVersion = 515,

@@ -13,10 +13,13 @@ namespace TivaCUpdater.Model.Enum
         SuccessCategory = 0x000,
         [Description("Initialize Updater")] Init = 0x001,
         [Description("USB Device Connected")] DeviceConnected = 0x002,
-        [Description("Ready for Update")] ReadyForUpdate = 0x003,
-        [Description("Updating")] Updating = 0x004,
-        [Description("Finalizing Update")] FinalizingUpdate = 0x005,
-        [Description("Update Successful")] UpdateSuccessful = 0x006,
+        [Description("Identifying Firmware")] IdentifyingFirmware = 0x003,
+        [Description("Ready for Update")] ReadyForUpdate = 0x004,
+        [Description("Wait for Backup")] WaitForBackup = 0x005,
+        [Description("Wait extra Time for Backup")] WaitForExtraTimeForBackup = 0x006,
+        [Description("Updating")] Updating = 0x007,
+        [Description("Finalizing Update")] FinalizingUpdate = 0x008,
+        [Description("Update Successful")] UpdateSuccessful = 0x009,
         #endregion
 
         #region Error Codes
@@ -26,18 +29,15 @@ namespace TivaCUpdater.Model.Enum
 
         #region Update failed Category
         UpdateFailedCategory = 0x200,
-        /// <summary>
-        /// Decimal 513 to 520 is 0x201 to 0x208. There is no invalid-version entry, so the codes
-        /// from EraseError on are one lower than in NodeStatus.
-        /// </summary>
         [Description("Update failed: couldn't get Device Mode")] UpdateFailed_DevModeError = 513,
         [Description("Update failed: Device not in Update Agent")] UpdateFailed_DevNotInUa = 514,
-        [Description("Update failed: couldn't erase Flash Memory")] UpdateFailed_EraseError = 515,
-        [Description("Update failed: couldn't program Firmware")] UpdateFailed_ProgramError = 516,
-        [Description("Update failed: couldn't read Updater Info")] UpdateFailed_UpdaterInfoError = 517,
-        [Description("Update failed: couldn't sign Firmware")] UpdateFailed_SignFwError = 518,
-        [Description("Update failed: couldn't clear Reset Cause Flags")] UpdateFailed_ClrRstCauseFlagsError = 519,
-        [Description("Update failed: couldn't read Info Flags")] UpdateFailed_InfoFlagsError = 520,
+        [Description("Update failed: invalid FW Version")] UpdateFailed_InvalidFwVersion = 515,
+        [Description("Update failed: couldn't erase Flash Memory")] UpdateFailed_EraseError = 516,
+        [Description("Update failed: couldn't program Firmware")] UpdateFailed_ProgramError = 517,
+        [Description("Update failed: couldn't read Updater Info")] UpdateFailed_UpdaterInfoError = 518,
+        [Description("Update failed: couldn't sign Firmware")] UpdateFailed_SignFwError = 519,
+        [Description("Update failed: couldn't clear Reset Cause Flags")] UpdateFailed_ClrRstCauseFlagsError = 520,
+        [Description("Update failed: couldn't read Info Flags")] UpdateFailed_InfoFlagsError = 521,
         #endregion
 
         #region Fatal Error Codes

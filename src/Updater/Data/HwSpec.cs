@@ -183,14 +183,14 @@ namespace TivaCUpdater.Updater.Data
             InitFwBuf = 0x50A0,
             InitFwBufEncr = 0x50A1,
             ReadFwBufWrIdx = 0x50A8,
-            FwBufEntry = 0x50B0,
-            FwBufEncrEntry = 0x50B1,
+            WriteFwBuf = 0x50B0,
+            WriteFwBufEncrypted = 0x50B1,
             FlashFwBuf = 0x50B8,
             UaStatusFlags = 0x50C0,
             ResetCauseFlags = 0x50C1,
             UaReason = 0x50C2,
             SignFw = 0x50D0,
-            ResetDev = 0x50F0,
+            ResetDevice = 0x50F0,
         }
     }
 }

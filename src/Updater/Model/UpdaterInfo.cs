@@ -637,8 +637,7 @@ namespace TivaCUpdater.Updater.Model
          strRet += ", BuildVariant=" + Utils.IntConverter.HexUInt16String(this.BuildVariant);
          if (isValid)
          {
-            // The helper receives the variant plus one, and the ushort cast wraps 0xFFFF to 0.
-            strRet += " (" + Utils.StringHelper.GetBuildVariantString((ushort)(this.BuildVariant + 1)) + ")";
+            strRet += " (" + Utils.StringHelper.GetBuildVariantString(this.BuildVariant) + ")";
          }
 
          strRet += ", Reserved0=" + Utils.IntConverter.HexUInt16String(this.Reserved0);
@@ -786,7 +785,7 @@ namespace TivaCUpdater.Updater.Model
       {
          // An unknown chip marks the map unavailable, but MemMap is still replaced by whatever
          // GetFlashMemMap returns for that chip.
-         this.MemMapAvailable = (chipId != Data.HwSpec.ChipId.Unknown);
+         this.MemMapAvailable = (chipId != Data.HwSpec.ChipId.CID_UNKNOWN);
          this.MemMap = Data.HwSpec.GetFlashMemMap(chipId);
       }
 
