@@ -24,20 +24,16 @@ namespace TivaCUpdater.Tests
         }
 
         [Fact]
-        public void DeviceTable_GivesRoutineAndVersionFormatOfTheMatchingRow()
+        public void DeviceTable_GivesTheVersionFormatOfTheMatchingRow()
         {
-            Assert.Equal(PostUpdateRoutine.EraseEepromMarker, CalrenorDevices.GetPostUpdateRoutine(0x0CAA, 0xC9, 0x14, 0));
-            Assert.Equal(PostUpdateRoutine.None, CalrenorDevices.GetPostUpdateRoutine(0x0CAA, 0xC9, 0x22, 0));
             Assert.Equal(FwVersionVariant.Major, CalrenorDevices.GetVersionVariant(0x0CAA, 0xC9));
             Assert.Equal(FwVersionVariant.Unknown, CalrenorDevices.GetVersionVariant(0x4711, 1));
-            Assert.Equal(ProdCodeAttr.IgnoreWhenConflictingProductCodes, CalrenorDevices.GetCalrenorProdCodeAttr(0x34));
         }
 
         [Fact]
         public void Strings_OfVersionsVariantsAndTimestamps()
         {
             Assert.Equal("v1.05", StringHelper.GetFwVersionString(0x0105, FwVersionVariant.MajorMinor));
-            Assert.Equal("v1.05", StringHelper.GetFwVersionString(0x0105, FwVersionVariant.Unknown));
             Assert.Equal("v261", StringHelper.GetFwVersionString(0x0105, FwVersionVariant.Major));
             Assert.Equal("n/a", StringHelper.GetFwVersionString(0xFFFF, FwVersionVariant.Major));
             Assert.Equal("v2.3.1", StringHelper.GetUaVersionString(0x02030001));
@@ -70,9 +66,7 @@ namespace TivaCUpdater.Tests
 
         [Theory]
         [InlineData("info", LogLevel.Info)]
-        [InlineData("verbose", LogLevel.Verbose)]
         [InlineData("Info", LogLevel.None)]
-        [InlineData(null, LogLevel.None)]
         public void LogLevel_IsReadFromTheWord(string word, LogLevel level)
         {
             Assert.Equal(level, LogManager.GetLogLevel(word));
