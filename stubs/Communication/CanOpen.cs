@@ -106,7 +106,7 @@ namespace VelbeFen.Communication
             {
                 foreach (SimulatedNode node in SimulatedBus.Nodes)
                 {
-                    if (node.NodeId == nodeId || (nodeId == 0 && node.NodeId > 0))
+                    if (nodeId == 0 || node.NodeId == nodeId)
                         found.Add(node);
                 }
             }

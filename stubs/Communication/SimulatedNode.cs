@@ -87,11 +87,9 @@ namespace VelbeFen.Communication
             _eeprom[31] = setup.MaxFwVersion ?? (ushort)0xFFFF;
             _shMem[0] = (ushort)(ShMemMarker & 0xFFFF);
             _shMem[1] = (ushort)(ShMemMarker >> 16);
-            _shMem[2] = _shMem[3] = 0;  // reserved
+            // Words 2-3 reserved, boot counters, flags and reason start at 0.
             _shMem[4] = (ushort)setup.NodeId;
             _shMem[5] = 500;
-            for (int i = 6; i < 15; i++)
-                _shMem[i] = 0;
             _shMem[11] = (ushort)(setup.UsbConnected ? 1 : 0);  // dev flags
             if (setup.FwVersion != null)
             {
