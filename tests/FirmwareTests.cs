@@ -44,6 +44,12 @@ namespace TivaCUpdater.Tests
             Assert.Equal(FirmwareRetCode.FILE_NOT_FOUND, select(BccDrive, 3, out _));
             Assert.Equal(FirmwareRetCode.UPDATE_NOT_PERMITTED, select(0xFFFFFFFF, 1, out _));
             Assert.Equal(FirmwareRetCode.UPDATE_NOT_PERMITTED, select(BccDrive, 0, out _));
+
+            // One block that holds both the vector table and the descriptor
+            byte[] gap = new byte[FwDescrAddr - FwStart - Vectors().Length];
+            File.WriteAllText(Path.Combine(Folder("firmware"), "f.behx"), Hex((FwStart, Vectors().Concat(gap).Concat(Descriptor(0x0106, Timestamp105)).ToArray())));
+            Assert.Equal(FirmwareRetCode.OK, select(BccDrive, 1, out fwData));
+            Assert.Equal("f.behx", Path.GetFileName(fwData.FilePath));
         }
 
         [Fact]
@@ -109,6 +115,10 @@ namespace TivaCUpdater.Tests
             Assert.Equal(new bool[] { false, false, true, false }, blocks.Select(b => b.IsEncrypted));
             Assert.Equal(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, blocks[0].Data);
             Assert.Equal(new byte[] { 9, 0, 0, 0 }, blocks[1].Data);
+
+            // The last block of data that ends without an EOF record and newline
+            Assert.Equal(HexRetCode.OK, EnhancedIntelHexDataParser.ParseData(Bytes(Record(0, 0, 1, 2, 3, 4) + "\r\n" + Record(0x10, 0, 5)), out blocks, out _));
+            Assert.Equal(new uint[] { 0, 0x10 }, blocks.Select(b => b.StartAddr));
         }
 
         [Fact]

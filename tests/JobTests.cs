@@ -62,6 +62,10 @@ namespace TivaCUpdater.Tests
             }
             Assert.Equal("21050006", bench.Nodes[1].SerialNumber);
             Assert.Equal(DeviceMode.UpdateAgent, readNode(bench, 6).DeviceMode);
+
+            UpdaterInfo unread = new UpdaterInfo();
+            unread.UpdateDeviceMode(DeviceMode.Firmware);
+            Assert.Equal(0u, unread.DeviceSerialNumber);
         }
 
         [Fact]

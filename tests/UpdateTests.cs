@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using TivaCUpdater.Communication;
 using TivaCUpdater.FirmwareBinary;
@@ -61,6 +62,12 @@ namespace TivaCUpdater.Tests
             Assert.Equal(UpdaterRetCode.OK, updater.ProgramFirmware(fwData));
             Assert.Equal(UpdaterRetCode.OK, updater.SignFirmware());
             Assert.Equal(UpdaterRetCode.SIGN_FW_ERR, updater.SignFirmware());
+
+            // A refused start address reads nothing, not the words after the last read
+            UpdaterCommController comm = new UpdaterCommController(bench.CommModel) { NodeId = 5 };
+            Assert.Equal(CommRetCode.OK, comm.ReadFirmwareFlash(FwStart, 4, out _, 0, 0));
+            Assert.Equal(CommRetCode.SDO_ABORT, comm.ReadFirmwareFlash(0x40000, 4, out List<byte> data, 0, 0));
+            Assert.Empty(data);
         }
 
         [Fact]

@@ -744,10 +744,11 @@ namespace TivaCUpdater.Communication
         {
             data = new List<byte>();
 
-            CommRetCode code = CommRetCode.OK;
             // Sets the start address. Each following read of ReadFwFlash returns the next 32-bit
             // word.
-            SdoWrite(nodeId, ObjIdx.InitRdFwFlash, 0, addr, DEF_UPD_SDO_TIMEOUT);
+            CommRetCode code = SdoWrite(nodeId, ObjIdx.InitRdFwFlash, 0, addr, DEF_UPD_SDO_TIMEOUT);
+            if (code != CommRetCode.OK)
+                return code;
             // Steps by whole words, so a byteLen that is not a multiple of 4 rounds up. For
             // example, byteLen 6 reads 2 words and returns 8 bytes.
             for (int i = 0; i < byteLen; i += 4)

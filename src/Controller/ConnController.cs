@@ -203,7 +203,7 @@ namespace TivaCUpdater.Controller
             Log.Information("ConnController> Search supported nodes");
             // Cleared before any request goes out, so only replies to this scan are counted.
             // TargetNodeIds is reset too and stays empty if any check below fails.
-            respondingNodeIds.Clear();
+            lock (this.respondingNodeIds) this.respondingNodeIds.Clear();
             mainModel.CommModel.TargetNodeIds = new List<int>();
             Log.Information($"ConnController> Scan nodes {NODE_ID_MIN} .. {NODE_ID_MAX}");
             for (int nodeId = NODE_ID_MIN; nodeId <= NODE_ID_MAX; nodeId++)
@@ -222,6 +222,9 @@ namespace TivaCUpdater.Controller
             }
             // wait for responses
             Thread.Sleep(2000);
+            // Late replies are still added on the receive thread, so the scan goes on with a copy.
+            List<int> respondingNodeIds;
+            lock (this.respondingNodeIds) respondingNodeIds = new List<int>(this.respondingNodeIds);
             // The sleep above gives nodes 2000 ms to answer before the list is evaluated; sorting
             // only orders the log line.
             respondingNodeIds.Sort();
@@ -429,14 +432,14 @@ namespace TivaCUpdater.Controller
                 int nodeId = can.CobId & 0x7F;
                 // The low 7 bits of the COB-ID give the node ID; for example, 0x581 gives 1 and
                 // 0x705 gives 5.
-                respondingNodeIds.Add(nodeId);
+                lock (respondingNodeIds) respondingNodeIds.Add(nodeId);
             }
         }
 
         public void DisconnectUsbDevice()
         {
             // Cleared even when no connection is open.
-            respondingNodeIds.Clear();
+            lock (respondingNodeIds) respondingNodeIds.Clear();
             if (this.mainModel.CommModel.CanOpen != null)
             {
                 Log.Information("ConnController> Disconnect USB device");

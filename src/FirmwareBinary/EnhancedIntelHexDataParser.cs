@@ -121,9 +121,6 @@ namespace TivaCUpdater.FirmwareBinary
 						// save firmware block
 						if (fwBlock.FirmwareBlockSize != 0)
 							addFirmwareBlockToList(fwBlock, ref fwBlockList);
-
-						// Only the EOF record flushes the last block. Data without an EOF record
-						// loses its trailing block.
 						break;
 
 					// extended address. defines upper 16 address bits in a 32-bit address.
@@ -155,6 +152,10 @@ namespace TivaCUpdater.FirmwareBinary
 						break;
 				}
 			}
+
+			// save the last firmware block of data that ends without an EOF record
+			if (fwBlock.FirmwareBlockSize != 0 && !fwBlockList.Contains(fwBlock))
+				addFirmwareBlockToList(fwBlock, ref fwBlockList);
 
 			return RetCode.OK;
 		}

@@ -170,7 +170,7 @@ namespace TivaCUpdater.FirmwareBinary
 			{
 				if (fwData.FirmwareBlockList[i].Contains(memMap.FwVectorsAddr, memMap.FwVectorsSize))
 					fwVectorsFound = true;
-				else if (fwData.FirmwareBlockList[i].Contains(memMap.FwDescrAddr, memMap.FwDescrSize))
+				if (fwData.FirmwareBlockList[i].Contains(memMap.FwDescrAddr, memMap.FwDescrSize))
 					fwDescrFound = true;
 			}
 

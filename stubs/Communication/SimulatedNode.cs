@@ -260,6 +260,8 @@ namespace VelbeFen.Communication
                     updateShMemXor();
                     return;
                 case (0x5080, 0):
+                    if (value + 4L > _flash.Length)
+                        throw abort(AbortValueRange, "Address outside flash");
                     _flashReadAddr = value;
                     return;
                 case (0x5090, 0):

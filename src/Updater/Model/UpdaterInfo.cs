@@ -216,7 +216,7 @@ namespace TivaCUpdater.Updater.Model
          bool isValid = this.IsSharedMemoryValid();
 
          strRet += " ShMemMarker=" + Utils.IntConverter.HexUInt32String(this.ShMemMarker);
-         if (isValid) strRet += " (valid marker)";
+         if (this.isMarkerValid()) strRet += " (valid marker)";
          else strRet += " (invalid marker)";
 
          strRet += ", Reserved0=" + Utils.IntConverter.HexUInt32String(this.Reserved0);
@@ -767,6 +767,9 @@ namespace TivaCUpdater.Updater.Model
          this.ResetCauseFlags = new ResetCauseFlags();
 
          this.UaReason = new UaReason();
+
+         this.IdentityObjectAvailable = false;
+         this.IdentityObject = new IdentityObject();
 
          this.DeviceMode = DeviceMode.Unknown;
       }
