@@ -463,18 +463,18 @@ namespace TivaCUpdater.Communication
                 if (code != CommRetCode.OK)
                     return code;
 
-                // 14 entries: byteLen (sub 1), writeIndex (sub 2) and twelve 16-bit values (subs 3
-                // to 14).
+                // 14 entries: shMemMarker (sub 1), reserved0 (sub 2) and twelve 16-bit values (subs
+                // 3 to 14).
                 if (numOfEntries != 14)
                     return CommRetCode.APP_ERR;
 
-                uint byteLen;
-                code = SdoRead(nodeId, ObjIdx.ShMem_ua, 1, out byteLen, DEF_UPD_SDO_TIMEOUT);
+                uint shMemMarker;
+                code = SdoRead(nodeId, ObjIdx.ShMem_ua, 1, out shMemMarker, DEF_UPD_SDO_TIMEOUT);
                 if (code != CommRetCode.OK)
                     return code;
 
-                uint writeIndex;
-                code = SdoRead(nodeId, ObjIdx.ShMem_ua, 2, out writeIndex, DEF_UPD_SDO_TIMEOUT);
+                uint reserved0;
+                code = SdoRead(nodeId, ObjIdx.ShMem_ua, 2, out reserved0, DEF_UPD_SDO_TIMEOUT);
                 if (code != CommRetCode.OK)
                     return code;
 
@@ -487,7 +487,7 @@ namespace TivaCUpdater.Communication
                         return code;
                 }
 
-                shMem = new TivaCUpdater.Updater.Model.SharedMemory(byteLen, writeIndex,
+                shMem = new TivaCUpdater.Updater.Model.SharedMemory(shMemMarker, reserved0,
                    arrUs[0], arrUs[1], arrUs[2], arrUs[3], arrUs[4], arrUs[5],
                    arrUs[6], arrUs[7], arrUs[8], arrUs[9], arrUs[10], arrUs[11]);
             }
@@ -525,10 +525,10 @@ namespace TivaCUpdater.Communication
                     return code;
 
                 // The low word comes first. For example, arrUs[0] = 0x1234 and arrUs[1] = 0x0001
-                // give byteLen = 0x00011234.
-                uint byteLen = (uint)arrUs[1] << 16 | arrUs[0];
-                uint writeIndex = (uint)arrUs[3] << 16 | arrUs[2];
-                shMem = new TivaCUpdater.Updater.Model.SharedMemory(byteLen, writeIndex,
+                // give shMemMarker = 0x00011234.
+                uint shMemMarker = (uint)arrUs[1] << 16 | arrUs[0];
+                uint reserved0 = (uint)arrUs[3] << 16 | arrUs[2];
+                shMem = new TivaCUpdater.Updater.Model.SharedMemory(shMemMarker, reserved0,
                     arrUs[4], arrUs[5], arrUs[6], arrUs[7], arrUs[8], arrUs[9],
                     arrUs[10], arrUs[11], arrUs[12], arrUs[13], arrUs[14], arrUs[15]);
             }

@@ -273,20 +273,20 @@ namespace TivaCUpdater.FirmwareBinary
 				return false;
 
 			// get byte count
-			byte[] twoBytes = new byte[4];
-			fileData.CopyTo(offset + 1, twoBytes, 0, 2);
-			if (!AsciiToHexConverter.Convert2AsciiBytesToByte(twoBytes, ref line.byteCount))
+			byte[] hexChars = new byte[4];
+			fileData.CopyTo(offset + 1, hexChars, 0, 2);
+			if (!AsciiToHexConverter.Convert2AsciiBytesToByte(hexChars, ref line.byteCount))
 				return false;
 
 			// get address
-			fileData.CopyTo(offset + 3, twoBytes, 0, 4);
-			if (!AsciiToHexConverter.Convert4AsciiBytesToUInt16(twoBytes, ref line.addrL))
+			fileData.CopyTo(offset + 3, hexChars, 0, 4);
+			if (!AsciiToHexConverter.Convert4AsciiBytesToUInt16(hexChars, ref line.addrL))
 				return false;
 
 			// get record type
 			byte recType = 0;
-			fileData.CopyTo(offset + 7, twoBytes, 0, 2);
-			if (!AsciiToHexConverter.Convert2AsciiBytesToByte(twoBytes, ref recType))
+			fileData.CopyTo(offset + 7, hexChars, 0, 2);
+			if (!AsciiToHexConverter.Convert2AsciiBytesToByte(hexChars, ref recType))
 				return false;
 			line.recType = (RecordType)recType;
 
@@ -295,15 +295,15 @@ namespace TivaCUpdater.FirmwareBinary
 			for (int i = 0; i < line.byteCount; i++)
 			{
 				data = 0;
-				fileData.CopyTo(offset + 9 + 2 * i, twoBytes, 0, 2);
-				if (!AsciiToHexConverter.Convert2AsciiBytesToByte(twoBytes, ref data))
+				fileData.CopyTo(offset + 9 + 2 * i, hexChars, 0, 2);
+				if (!AsciiToHexConverter.Convert2AsciiBytesToByte(hexChars, ref data))
 					return false;
 				line.data.Add(data);
 			}
 
 			// get checksum
-			fileData.CopyTo(offset + 9 + 2 * line.byteCount, twoBytes, 0, 2);
-			if (!AsciiToHexConverter.Convert2AsciiBytesToByte(twoBytes, ref line.checksum))
+			fileData.CopyTo(offset + 9 + 2 * line.byteCount, hexChars, 0, 2);
+			if (!AsciiToHexConverter.Convert2AsciiBytesToByte(hexChars, ref line.checksum))
 				return false;
 
 			offset += 9 + 2 * line.byteCount + 2;

@@ -126,7 +126,7 @@ namespace TivaCUpdater.FirmwareBinary
                     }
                 }
             }
-            EnhancedIntelHexDataParser.RetCode hexParserRetCode = EnhancedIntelHexDataParser.ParseData(fileContent, out List<FirmwareBlock> dataSections, out uint hexFileChecksum);
+            EnhancedIntelHexDataParser.RetCode hexParserRetCode = EnhancedIntelHexDataParser.ParseData(fileContent, out List<FirmwareBlock> dataSections, out uint encrInitVector);
             // Each hex parser code maps to the code of the same name here; any code not listed
             // becomes GEN_ERR.
             switch (hexParserRetCode)
@@ -149,7 +149,7 @@ namespace TivaCUpdater.FirmwareBinary
                     return FwParserRetCode.INVALID_EOE_RECORD_TYPE;
                 case EnhancedIntelHexDataParser.RetCode.OK:
                     // FirmwareData is filled only when the hex parser reports OK.
-                    firmwareData = new FirmwareData(filePath, fileContent, dataSections, hexFileChecksum);
+                    firmwareData = new FirmwareData(filePath, fileContent, dataSections, encrInitVector);
                     return FwParserRetCode.OK;
                 default:
                     return FwParserRetCode.GEN_ERR;

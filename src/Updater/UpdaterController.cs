@@ -702,18 +702,18 @@ namespace TivaCUpdater.Updater
                     }
                 }
 
-                // Calculate CRC
-                UInt32 crc = 0;
+                // Calculate XOR checksum
+                UInt32 xorChecksum = 0;
                 for (int i = 0; i < txLen; i = i + 4)
                 {
                     UInt32 dword = (UInt32)(fwBlock.Data[(int)fwBlockOffset + i + 0] << 0 |
                                             fwBlock.Data[(int)fwBlockOffset + i + 1] << 8 |
                                             fwBlock.Data[(int)fwBlockOffset + i + 2] << 16 |
                                             fwBlock.Data[(int)fwBlockOffset + i + 3] << 24);
-                    crc ^= dword;
+                    xorChecksum ^= dword;
                 }
                 // Program the firmware buffer
-                commRetCode = _updCommCtrl.ProgramFirmwareBuffer(crc);
+                commRetCode = _updCommCtrl.ProgramFirmwareBuffer(xorChecksum);
                 if (commRetCode != CommRetCode.OK)
                 {
                     if (commRetCode == CommRetCode.SDO_ABORT)

@@ -103,15 +103,15 @@ namespace TivaCUpdater.Utils
             // Reads exactly Marshal.SizeOf(obj) bytes from the start of byteArr. obj is replaced
             // by a new instance of the same type.
             int len = Marshal.SizeOf(obj);
-            IntPtr i = Marshal.AllocHGlobal(len);
+            IntPtr ptr = Marshal.AllocHGlobal(len);
             try
             {
-                Marshal.Copy(byteArr, 0, i, len);
-                obj = Marshal.PtrToStructure(i, obj.GetType());
+                Marshal.Copy(byteArr, 0, ptr, len);
+                obj = Marshal.PtrToStructure(ptr, obj.GetType());
             }
             finally
             {
-                Marshal.FreeHGlobal(i);
+                Marshal.FreeHGlobal(ptr);
             }
         }
 

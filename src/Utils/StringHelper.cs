@@ -25,9 +25,9 @@ public static class StringHelper
                 {
                     // High byte goes before the dot and low byte after it, padded to two digits,
                     // so 0x0105 gives v1.05.
-                    byte vhb = (byte)((version >> 8) & 0xFF);
-                    byte vlb = (byte)((version >> 0) & 0xFF);
-                    return $"v{vhb}.{vlb:D2}";
+                    byte major = (byte)((version >> 8) & 0xFF);
+                    byte minor = (byte)((version >> 0) & 0xFF);
+                    return $"v{major}.{minor:D2}";
                 }
         }
     }
@@ -40,12 +40,12 @@ public static class StringHelper
         }
 
         // UA version is xx.xx.xxxx
-        byte mayor = (byte)((version >> 24) & 0xFF);
+        byte major = (byte)((version >> 24) & 0xFF);
         byte minor = (byte)((version >> 16) & 0xFF);
-        ushort major = (ushort)((version >> 0) & 0xFFFF);
+        ushort patch = (ushort)((version >> 0) & 0xFFFF);
 
         // Top byte, next byte, then the low 16 bits, so 0x01020003 gives v1.2.3.
-        return $"v{mayor}.{minor}.{major}";
+        return $"v{major}.{minor}.{patch}";
     }
 
     public static string GetBuildVariantString(ushort buildVariant)
