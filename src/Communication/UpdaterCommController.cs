@@ -16,7 +16,8 @@ namespace TivaCUpdater.Communication
     {
         /// <summary>
         /// Default timeout passed to SdoRead and SdoWrite. The password, raw EEPROM and
-        /// restore-defaults calls pass 100 instead, so they fail much sooner on a slow device.
+        /// restore-defaults calls pass DEFAULT_SDO_TIMEOUT (100) instead, so they fail much sooner
+        /// on a slow device.
         /// </summary>
         private const int DEF_UPD_SDO_TIMEOUT = 2000;
         /// <summary>
@@ -85,8 +86,8 @@ namespace TivaCUpdater.Communication
         /// <returns>Result code (NOT VALUE!) 0 on OK</returns>
         public CommRetCode RestoreAllDefParams(int? nodeId)
         {
-            // Sub-index 1 of the restore object, with the short 100 timeout.
-            return SdoWrite(nodeId, ObjIdx.RestoreDefParams, 1, RESTORE_DEF_PARAMS_CMD, 100);
+            // Sub-index 1 of the restore object, with the short default timeout.
+            return SdoWrite(nodeId, ObjIdx.RestoreDefParams, 1, RESTORE_DEF_PARAMS_CMD, DEFAULT_SDO_TIMEOUT);
         }
 
         /// <summary>
@@ -166,11 +167,11 @@ namespace TivaCUpdater.Communication
             // The address goes to sub-index 2 before the data goes to sub-index 1. Swapping the
             // two would write the data with whatever address the device last held. If the address
             // write fails, no data is sent.
-            CommRetCode code = SdoWrite(nodeId, ObjIdx.EepromRawAcc, 2, addr, 100);
+            CommRetCode code = SdoWrite(nodeId, ObjIdx.EepromRawAcc, 2, addr, DEFAULT_SDO_TIMEOUT);
             if (code != CommRetCode.OK)
                 return code;
 
-            code = SdoWrite(nodeId, ObjIdx.EepromRawAcc, 1, data, 100);
+            code = SdoWrite(nodeId, ObjIdx.EepromRawAcc, 1, data, DEFAULT_SDO_TIMEOUT);
             return code;
         }
 
@@ -194,7 +195,7 @@ namespace TivaCUpdater.Communication
         {
             // Challenge and response share the password object and sub-index 1. Reading returns
             // the challenge, and writing submits the response.
-            return SdoRead(nodeId, ObjIdx.Password, 1, out challenge, 100);
+            return SdoRead(nodeId, ObjIdx.Password, 1, out challenge, DEFAULT_SDO_TIMEOUT);
         }
 
         /// <summary>
@@ -216,7 +217,7 @@ namespace TivaCUpdater.Communication
         public CommRetCode WritePasswordResponse(int? nodeId, uint response)
         {
             // The response must answer the challenge most recently read from the same node.
-            return SdoWrite(nodeId, ObjIdx.Password, 1, response, 100);
+            return SdoWrite(nodeId, ObjIdx.Password, 1, response, DEFAULT_SDO_TIMEOUT);
         }
 
         /// <summary>
@@ -239,7 +240,7 @@ namespace TivaCUpdater.Communication
         {
             // Sub-index 2 of the password object holds the lock status, separate from the
             // challenge and response.
-            return SdoRead(nodeId, ObjIdx.Password, 2, out status, 100);
+            return SdoRead(nodeId, ObjIdx.Password, 2, out status, DEFAULT_SDO_TIMEOUT);
         }
 
         /// <summary>
@@ -268,7 +269,7 @@ namespace TivaCUpdater.Communication
             CommRetCode code;
             ObjIdx sdoIdx;
             // Both modes fill exactly eight 32-bit entries, whichever object they come from.
-            uint[] arrUl = new uint[8];
+            uint[] arrUl = new uint[TivaCUpdater.Updater.Model.UpdateAgentDescriptor.UaDescrU32Items];
 
             if (devMode == DeviceMode.UpdateAgent)
             {
@@ -282,10 +283,10 @@ namespace TivaCUpdater.Communication
 
                 // Any count other than 8 is treated as an unexpected layout, and nothing else is
                 // read.
-                if (numOfEntries != 8)
+                if (numOfEntries != TivaCUpdater.Updater.Model.UpdateAgentDescriptor.UaDescrU32Items)
                     return CommRetCode.APP_ERR;
 
-                for (int i = 0; i < 8; ++i)
+                for (int i = 0; i < TivaCUpdater.Updater.Model.UpdateAgentDescriptor.UaDescrU32Items; ++i)
                 {
                     code = SdoRead(nodeId, sdoIdx, i + 1, out arrUl[i], DEF_UPD_SDO_TIMEOUT);
                     if (code != CommRetCode.OK)
@@ -313,7 +314,7 @@ namespace TivaCUpdater.Communication
                     return code;
 
                 // Read struct content (8 entries)
-                for (int i = 0; i < 8; ++i)
+                for (int i = 0; i < TivaCUpdater.Updater.Model.UpdateAgentDescriptor.UaDescrU32Items; ++i)
                 {
                     // Sub-index 2 is read eight times, and each result is stored as the next
                     // entry. This only works if the device advances the index after every read.
@@ -364,7 +365,7 @@ namespace TivaCUpdater.Communication
             CommRetCode code;
             ObjIdx sdoIdx;
             // The firmware descriptor has twelve 32-bit entries in both modes.
-            uint[] arrUl = new uint[12];
+            uint[] arrUl = new uint[TivaCUpdater.Updater.Model.FirmwareDescriptor.FwDescrU32Items];
 
             if (devMode == DeviceMode.UpdateAgent)
             {
@@ -377,10 +378,10 @@ namespace TivaCUpdater.Communication
                     return code;
 
                 // Any count other than 12 is rejected before any entry is read.
-                if (numOfEntries != 12)
+                if (numOfEntries != TivaCUpdater.Updater.Model.FirmwareDescriptor.FwDescrU32Items)
                     return CommRetCode.APP_ERR;
 
-                for (int i = 0; i < 12; ++i)
+                for (int i = 0; i < TivaCUpdater.Updater.Model.FirmwareDescriptor.FwDescrU32Items; ++i)
                 {
                     code = SdoRead(nodeId, sdoIdx, i + 1, out arrUl[i], DEF_UPD_SDO_TIMEOUT);
                     if (code != CommRetCode.OK)
@@ -407,7 +408,7 @@ namespace TivaCUpdater.Communication
                     return code;
 
                 // Read struct content (12 entries)
-                for (int i = 0; i < 12; ++i)
+                for (int i = 0; i < TivaCUpdater.Updater.Model.FirmwareDescriptor.FwDescrU32Items; ++i)
                 {
                     // Twelve successive reads of sub-index 2, again relying on the device
                     // advancing the index after each one.
@@ -465,7 +466,7 @@ namespace TivaCUpdater.Communication
 
                 // 14 entries: shMemMarker (sub 1), reserved0 (sub 2) and twelve 16-bit values (subs
                 // 3 to 14).
-                if (numOfEntries != 14)
+                if (numOfEntries != shMem.ShMemItems)
                     return CommRetCode.APP_ERR;
 
                 uint shMemMarker;
@@ -622,7 +623,7 @@ namespace TivaCUpdater.Communication
 
                 // The device must report 64 entries. The loop count, however, comes from
                 // eeprom.Values.Count, not from this number.
-                if (numOfEntries != 64)
+                if (numOfEntries != eeprom.EepromItems)
                     return CommRetCode.APP_ERR;
 
                 // The loop bound is the model's value count, so sub-indices 1 to Values.Count are
@@ -1101,7 +1102,7 @@ namespace TivaCUpdater.Communication
 
             // Only single nodes 1 to 127 are accepted. The broadcast ID 0, documented for the
             // other methods, is refused here.
-            if (nodeId < 1 || nodeId > 127)
+            if (nodeId < NODE_ID_MIN || nodeId > NODE_ID_MAX)
             {
                 Serilog.Log.Error("UpdaterCommController> ResetDevice failed: invalid node ID " + nodeId.ToString());
                 return CommRetCode.INVALID_NODE_ID;

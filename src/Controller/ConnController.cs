@@ -213,7 +213,7 @@ namespace TivaCUpdater.Controller
                     // Sends a read of object 0x1000 sub-index 0 without waiting; replies arrive
                     // through onAsyncCanRx. If sending fails for one ID, the error is printed and
                     // the scan goes on.
-                    this.mainModel.CommModel.CanOpen.UnattendedSdoUl(nodeId, 0x1000, 0x0);
+                    this.mainModel.CommModel.CanOpen.UnattendedSdoUl(nodeId, (int)HwSpec.ObjIdx.DevType, 0x0);
                 }
                 catch (Exception ex)
                 {
@@ -257,17 +257,17 @@ namespace TivaCUpdater.Controller
                 {
                     // Sub-index 1 of object 0x1018 holds the vendor ID and sub-index 2 the product
                     // code; each read waits up to DEFAULT_SDO_TIMEOUT.
-                    uint vendorId = (uint)this.mainModel.CommModel.CanOpen.SdoUl(nodeId, 0x1018, 1, DEFAULT_SDO_TIMEOUT);
+                    uint vendorId = (uint)this.mainModel.CommModel.CanOpen.SdoUl(nodeId, (int)HwSpec.ObjIdx.IdObj, 1, DEFAULT_SDO_TIMEOUT);
                     if (vendorId != VENDOR_ID)
                     {
                         Log.Information($"ConnController> Node {nodeId}: unsupported VendorId {vendorId.HexUInt32String()}");
                         continue;
                     }
-                    uint productCode = (uint)this.mainModel.CommModel.CanOpen.SdoUl(nodeId, 0x1018, 2, DEFAULT_SDO_TIMEOUT);
+                    uint productCode = (uint)this.mainModel.CommModel.CanOpen.SdoUl(nodeId, (int)HwSpec.ObjIdx.IdObj, 2, DEFAULT_SDO_TIMEOUT);
                     if(CalrenorDevices.IsTm4cUpdateAgentProductCode(productCode))
-                    {   // If the product code of the device is the one of the update agent, we retrieve the product code from the sub-index 4 of the device type.
+                    {   // If the product code of the device is the one of the update agent, we retrieve the product code from the sub-index 4 of the firmware descriptor.
                         // The code read here replaces the agent's own code for every check below.
-                        productCode = (uint)this.mainModel.CommModel.CanOpen.SdoUl(nodeId, 0x5010, 4, DEFAULT_SDO_TIMEOUT);
+                        productCode = (uint)this.mainModel.CommModel.CanOpen.SdoUl(nodeId, (int)HwSpec.ObjIdx.FwDescr_ua, 4, DEFAULT_SDO_TIMEOUT);
                     }
                     if (!CalrenorDevices.IsSupportedProductCode(productCode))
                     {
@@ -425,7 +425,7 @@ namespace TivaCUpdater.Controller
             // Only replies for index 0x1000 sub-index 0 are counted, which matches the scan
             // request.
             int subindex = data[3];
-            if (valid_index == 0x1000 && subindex == 0)
+            if (valid_index == (int)HwSpec.ObjIdx.DevType && subindex == 0)
             {   // get node ID from response
                 // on the default node ID it's +0x700, for LSS/changed node id it's +0x580-0x5F0, actually there are no restrictions on COB-ID, but we ignore it here, because it would be way crazy
                 // see: CANopen Application Layer and Communications Profile CiA Draft Standard 301 (CAN in Automation e.V.) - Version 4.02

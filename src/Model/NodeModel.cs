@@ -1,5 +1,6 @@
 using TivaCUpdater.Model.Enum;
 using TivaCUpdater.Updater;
+using TivaCUpdater.Updater.Data;
 using WpfHelper;
 
 
@@ -15,8 +16,8 @@ namespace TivaCUpdater.Model
             this.DeviceFirmwareDescriptor = new FirmwareDescriptor();
             // 0xFFFF equals the CalrenorDevices wildcards. Until real values are set, lookups match
             // only rows whose device ID and config mode are the wildcard.
-            this.CalrenorDeviceId = 0xFFFF;
-            this.CalrenorConfigMode = 0xFFFF;
+            this.CalrenorDeviceId = CalrenorDevices.CalrenorDeviceIdAny;
+            this.CalrenorConfigMode = CalrenorDevices.CalrenorConfigModeAny;
             this.InUa = false;  //Assume initially the device is not in UpdateAgentMode
             this.UsbConnected = false;
         }

@@ -842,7 +842,7 @@ namespace TivaCUpdater.Updater
             }
 
             //If not unlocked - unlock it
-            if (pwStatus != 1)
+            if (pwStatus != UpdaterCommController.PW_STATUS_UNLOCKED)
             {
                 //Read the password challenge
                 commRetCode = _updCommCtrl.ReadPasswordChallenge(out uint pwChallenge);
@@ -870,7 +870,7 @@ namespace TivaCUpdater.Updater
                     Log.Error("UpdaterController> Failed to read the password status (" + EnumUtils.GetEnumDescription(commRetCode) + ")");
                     return UpdaterRetCode.COMM_ERR;
                 }
-                if (pwStatus != 1)
+                if (pwStatus != UpdaterCommController.PW_STATUS_UNLOCKED)
                 {
                     Log.Error("UpdaterController> Password isn't unlocked");
                     return UpdaterRetCode.UNLOCK_PW_ERR;

@@ -919,7 +919,7 @@ namespace TivaCUpdater.Updater.Model
             // EEPROM holds a valid variant.
             if (!this.FwDescrAvailable)
             {
-               return 0xFFFF;
+               return FirmwareBinary.FirmwareData.UNDEFINED_BUILD_VARIANT;
             }
             else if (FirmwareBinary.FirmwareData.IsValidBuildVariant(this.FwDescr.BuildVariant))
             {
@@ -930,7 +930,7 @@ namespace TivaCUpdater.Updater.Model
                return this.Eeprom.BuildVariant;
             }
 
-            return 0xFFFF;
+            return FirmwareBinary.FirmwareData.UNDEFINED_BUILD_VARIANT;
          }
       }
 
