@@ -185,8 +185,8 @@ namespace TivaCUpdater.Controller
                 CommUsbHidSettings usbCommSettings = new CommUsbHidSettings(targetDevice.Path);
                 mainModel.CommModel.CanOpen = new CanOpen(CanTransportProtocolType.CanOverHid);
                 mainModel.CommModel.CanOpen.ConnectionLost += OnConnectionLost;
-                mainModel.CommModel.CanOpen.RxError += new System.EventHandler<ExceptionEventArgs>(this.onRxError);
-                mainModel.CommModel.CanOpen.AsyncCanRx += new System.EventHandler<AsyncCanRxEventArgs>(this.onAsyncCanRx);
+                mainModel.CommModel.CanOpen.RxError += onRxError;
+                mainModel.CommModel.CanOpen.AsyncCanRx += onAsyncCanRx;
                 // If this throws, only a log entry is written and CurrentStatus is not changed
                 // here.
                 mainModel.CommModel.CanOpen.Connect(usbCommSettings, 1000);

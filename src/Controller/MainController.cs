@@ -422,7 +422,7 @@ namespace TivaCUpdater.Controller
             r = _updCtrl.ReadInfoFlags();
             if (r != UpdaterRetCode.OK)
             {
-                node.CurrentStatus = NodeStatus.UpdateFailed_InfoFlagsError; ;
+                node.CurrentStatus = NodeStatus.UpdateFailed_InfoFlagsError;
                 return;
             }
 

@@ -88,17 +88,17 @@ namespace TivaCUpdater.Utils
         /// </summary>
         static bool asciiHexDigitToBinHexDigit( byte input, ref byte output )
         {
-            if( input >= ((Int32)'0') && input <= ((Int32)'9') )
+            if( input >= '0' && input <= '9' )
             {
-                output = Convert.ToByte(input - ((Int32)'0'));
+                output = Convert.ToByte(input - '0');
             }
-            else if ( input >= ((Int32)'A') && input <= ((Int32)'F'))
+            else if ( input >= 'A' && input <= 'F')
             {
-                output = Convert.ToByte(input - ((Int32)'A') + 0x0A);
+                output = Convert.ToByte(input - 'A' + 0x0A);
             }
-            else if ( input >= ((Int32)'a') && input <= ((Int32)'f'))
+            else if ( input >= 'a' && input <= 'f')
             {
-                output = Convert.ToByte( input - ((Int32)'a') + 0x0A );
+                output = Convert.ToByte( input - 'a' + 0x0A );
             }
             else 
             {

@@ -21,13 +21,13 @@ namespace TivaCUpdater.Utils
         /// </summary>
         public static UInt32 Conv4BytesToUInt32(byte b3, byte b2, byte b1, byte b0)
         {
-            return (UInt32)((((UInt32)b3) << 24) | ((UInt32)b2 << 16) | ((UInt32)b1 << 8) | b0);
+            return ((UInt32)b3 << 24) | ((UInt32)b2 << 16) | ((UInt32)b1 << 8) | b0;
         }
 
 
         public static UInt32 Conv2UInt16ToUInt32(UInt16 w1, UInt16 w0)
         {
-            return (UInt32)((((UInt32)w1) << 16) | w0);
+            return ((UInt32)w1 << 16) | w0;
         }
 
         public static string HexUInt16String(this UInt16 value)
@@ -50,11 +50,9 @@ namespace TivaCUpdater.Utils
             switch (length)
             {
                 case 1:
-                    byte uint8val = (byte)value;
-                    return ("0x" + uint8val.ToString("X2"));
+                    return ("0x" + ((byte)value).ToString("X2"));
                 case 2:
-                    ushort uint16val = (ushort)value;
-                    return ("0x" + uint16val.ToString("X4"));
+                    return ("0x" + ((ushort)value).ToString("X4"));
                 case 3:
                     return ("0x" + (value & 0x00FFFFFF).ToString("X6"));
                 case 4:

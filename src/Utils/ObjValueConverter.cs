@@ -16,37 +16,31 @@ public static class ObjValueConverter
     {
         if (typeof(T) == typeof(int))
         {
-            T val = (T)System.Convert.ChangeType(value, typeof(T));
-            obj.Value = val;
+            obj.Value = (T)System.Convert.ChangeType(value, typeof(T));
         }
         else if (typeof(T) == typeof(uint))
         {
             // The cast comes first so ChangeType already gets a value of type T and does no range
             // check; -1 becomes 4294967295.
-            T val = (T)System.Convert.ChangeType((uint)value, typeof(T));
-            obj.Value = val;
+            obj.Value = (T)System.Convert.ChangeType((uint)value, typeof(T));
         }
         else if (typeof(T) == typeof(short))
         {
-            T val = (T)System.Convert.ChangeType((short)value, typeof(T));
-            obj.Value = val;
+            obj.Value = (T)System.Convert.ChangeType((short)value, typeof(T));
         }
         else if (typeof(T) == typeof(ushort))
         {
-            T val = (T)System.Convert.ChangeType((ushort)value, typeof(T));
-            obj.Value = val;
+            obj.Value = (T)System.Convert.ChangeType((ushort)value, typeof(T));
         }
         else if (typeof(T) == typeof(byte))
         {
             // In an unchecked context, narrowing casts keep only the low bits, so 300 stored as a
             // byte becomes 44.
-            T val = (T)System.Convert.ChangeType((byte)value, typeof(T));
-            obj.Value = val;
+            obj.Value = (T)System.Convert.ChangeType((byte)value, typeof(T));
         }
         else if (typeof(T) == typeof(sbyte))
         {
-            T val = (T)System.Convert.ChangeType((sbyte)value, typeof(T));
-            obj.Value = val;
+            obj.Value = (T)System.Convert.ChangeType((sbyte)value, typeof(T));
         }
     }
 

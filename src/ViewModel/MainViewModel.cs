@@ -298,7 +298,7 @@ namespace TivaCUpdater.ViewModel
             get
             {
                 // Relies on every fatal status having a value at or above FatalErrorCategory.
-                return (CurrentStatus >= Status.FatalErrorCategory) ? true : false;
+                return CurrentStatus >= Status.FatalErrorCategory;
             }
         }
 
@@ -336,7 +336,7 @@ namespace TivaCUpdater.ViewModel
                 else if (CurrentStatus == Status.ReadyForUpdate)
                 {
                     FwVersionVariant versionVariant = CalrenorDevices.GetVersionVariant(mainModel.FileFirmwareDescriptor.ProductCode, mainModel.FileFirmwareDescriptor.BuildVariant);
-                    _firmwareStatus = "Firmware " + StringHelper.GetFwVersionString(mainModel.FileFirmwareDescriptor.FWVersion, versionVariant) + " found"; ;
+                    _firmwareStatus = "Firmware " + StringHelper.GetFwVersionString(mainModel.FileFirmwareDescriptor.FWVersion, versionVariant) + " found";
                 }
                 else if (CurrentStatus == Status.NoFirmware)
                 {
@@ -369,7 +369,7 @@ namespace TivaCUpdater.ViewModel
         {
             get
             {
-                return (CurrentStatus == Status.Init || CurrentStatus == Status.DeviceConnected ) ? true : false;
+                return CurrentStatus == Status.Init || CurrentStatus == Status.DeviceConnected;
             }
         }
 
@@ -380,7 +380,7 @@ namespace TivaCUpdater.ViewModel
             {
                 // The mask test is true for any status that has all bits of UpdateFailedCategory
                 // set, not only for the category value itself.
-                return ((CurrentStatus == Status.UpdateSuccessful) || ((CurrentStatus & Status.UpdateFailedCategory) == Status.UpdateFailedCategory)) ? true : false;
+                return (CurrentStatus == Status.UpdateSuccessful) || ((CurrentStatus & Status.UpdateFailedCategory) == Status.UpdateFailedCategory);
             }
         }
 
@@ -389,7 +389,7 @@ namespace TivaCUpdater.ViewModel
         {
             get
             {
-                return ((CurrentStatus == Status.ReadyForUpdate)) ? true : false;
+                return CurrentStatus == Status.ReadyForUpdate;
             }
         }
 
@@ -399,7 +399,7 @@ namespace TivaCUpdater.ViewModel
             get
             {
                 // Closing is blocked only while a write or its finalization is in progress.
-                return (CurrentStatus == Status.Updating || CurrentStatus == Status.FinalizingUpdate) ? false : true;
+                return !(CurrentStatus == Status.Updating || CurrentStatus == Status.FinalizingUpdate);
             }
         }
 

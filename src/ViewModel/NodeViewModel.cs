@@ -78,10 +78,9 @@ namespace TivaCUpdater.ViewModel
             {
                 // A node that already carries identical firmware on autostart also counts as
                 // successful.
-                return ((CurrentNodeStatus == NodeStatus.UpdateSuccessful) ||
-                        (CurrentNodeStatus == NodeStatus.UpdateSuccessful_LoadDefaultsSuccessful) ||
-                        (CurrentNodeStatus == NodeStatus.Autostart_IdenticalFirmware) 
-                       ) ? true : false;
+                return (CurrentNodeStatus == NodeStatus.UpdateSuccessful) ||
+                       (CurrentNodeStatus == NodeStatus.UpdateSuccessful_LoadDefaultsSuccessful) ||
+                       (CurrentNodeStatus == NodeStatus.Autostart_IdenticalFirmware);
             }
         }
 
@@ -89,7 +88,7 @@ namespace TivaCUpdater.ViewModel
         {
             get
             {
-                return (CurrentNodeStatus == NodeStatus.ReadyForUpdate) ? true : false;
+                return CurrentNodeStatus == NodeStatus.ReadyForUpdate;
             }
         }      
 
@@ -98,7 +97,7 @@ namespace TivaCUpdater.ViewModel
             get
             {
                 // True only when all bits of UpdateFailedCategory are set in the node status.
-                return ((CurrentNodeStatus & NodeStatus.UpdateFailedCategory) == NodeStatus.UpdateFailedCategory) ? true : false;
+                return (CurrentNodeStatus & NodeStatus.UpdateFailedCategory) == NodeStatus.UpdateFailedCategory;
             }
         }
 
