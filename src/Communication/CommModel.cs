@@ -21,7 +21,7 @@ namespace TivaCUpdater.Communication
         public CommModel() : base(false)
         {
             // Serial number at 0x1018 sub-index 4, 4 bytes wide.
-            SerialNumber = new SDOObject<uint>("SerialNumber", 0x1018, 4, 4);
+            SerialNumber = new SDOObject<uint>("SerialNumber", (int)HwSpec.ObjIdx.IdObj, 4, 4);
             AddChainedProperty(SerialNumber, "SerialNumber");
 
             // Size is left at the default of 0.
@@ -30,15 +30,15 @@ namespace TivaCUpdater.Communication
 
             // Index/value pair. Sub-index 1 (2 bytes) selects an entry, and sub-index 2 (4 bytes)
             // returns it.
-            UADescrIndex = new SDOObject<ushort>("UADescrIndex", 0x5001, 1, 2);
+            UADescrIndex = new SDOObject<ushort>("UADescrIndex", (int)HwSpec.ObjIdx.UaDescr_fw, 1, 2);
             AddChainedProperty(UADescrIndex, "UADescrIndex");
-            UADescrValue = new SDOObject<uint>("UADescrValue", 0x5001, 2, 4);
+            UADescrValue = new SDOObject<uint>("UADescrValue", (int)HwSpec.ObjIdx.UaDescr_fw, 2, 4);
             AddChainedProperty(UADescrValue, "UADescrValue");
 
-            // Same index/value pair layout at 0x5011.
-            FWDescrIndex = new SDOObject<ushort>("FWDescrIndex", 0x5011, 1, 2);
+            // Same index/value pair layout for the firmware descriptor.
+            FWDescrIndex = new SDOObject<ushort>("FWDescrIndex", (int)HwSpec.ObjIdx.FwDescr_fw, 1, 2);
             AddChainedProperty(FWDescrIndex, "FWDescrIndex");
-            FWDescrValue = new SDOObject<uint>("FWDescrValue", 0x5011, 2, 4);
+            FWDescrValue = new SDOObject<uint>("FWDescrValue", (int)HwSpec.ObjIdx.FwDescr_fw, 2, 4);
             AddChainedProperty(FWDescrValue, "FWDescrValue");
 
             // Stays null until a caller assigns a CanOpen instance.

@@ -412,11 +412,11 @@ namespace TivaCUpdater.Controller
 
             // check if response was a SDO read on 0x100
             byte[] index = { data[1], data[2]}; // eg. index 0x1000, low byte before high byte
-            int valid_index = 0;
+            int objectIndex = 0;
             try{
             // BitConverter uses machine byte order; on little-endian hardware, bytes 0x00 and 0x10
             // give 0x1000.
-            valid_index = BitConverter.ToInt16(index, 0);
+            objectIndex = BitConverter.ToInt16(index, 0);
             }
             catch (Exception ex)
             {
@@ -425,7 +425,7 @@ namespace TivaCUpdater.Controller
             // Only replies for index 0x1000 sub-index 0 are counted, which matches the scan
             // request.
             int subindex = data[3];
-            if (valid_index == (int)HwSpec.ObjIdx.DevType && subindex == 0)
+            if (objectIndex == (int)HwSpec.ObjIdx.DevType && subindex == 0)
             {   // get node ID from response
                 // on the default node ID it's +0x700, for LSS/changed node id it's +0x580-0x5F0, actually there are no restrictions on COB-ID, but we ignore it here, because it would be way crazy
                 // see: CANopen Application Layer and Communications Profile CiA Draft Standard 301 (CAN in Automation e.V.) - Version 4.02

@@ -101,8 +101,8 @@ namespace Costura
             // a MemoryStream, so the caller can rely on Length.
             if (fullName.EndsWith(".compressed"))
             {
-                using (var gzipStream = a.GetManifestResourceStream(fullName))
-                using (var deflateStream = new DeflateStream(gzipStream, CompressionMode.Decompress))
+                using (var resourceStream = a.GetManifestResourceStream(fullName))
+                using (var deflateStream = new DeflateStream(resourceStream, CompressionMode.Decompress))
                 {
                     var memStream = new MemoryStream();
                     CopyTo(deflateStream, memStream);
