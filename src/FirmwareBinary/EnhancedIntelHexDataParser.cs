@@ -118,9 +118,7 @@ namespace TivaCUpdater.FirmwareBinary
 					}
 					// end of file
 					case RecordType.EOF:
-						// save firmware block
-						if (fwBlock.FirmwareBlockSize != 0)
-							addFirmwareBlockToList(fwBlock, ref fwBlockList);
+						// always the last line; the last firmware block is saved after the loop
 						break;
 
 					// extended address. defines upper 16 address bits in a 32-bit address.
@@ -153,8 +151,8 @@ namespace TivaCUpdater.FirmwareBinary
 				}
 			}
 
-			// save the last firmware block of data that ends without an EOF record
-			if (fwBlock.FirmwareBlockSize != 0 && !fwBlockList.Contains(fwBlock))
+			// save the last firmware block, whether or not an EOF record ends the data
+			if (fwBlock.FirmwareBlockSize != 0)
 				addFirmwareBlockToList(fwBlock, ref fwBlockList);
 
 			return RetCode.OK;
