@@ -83,7 +83,7 @@ namespace TivaCUpdater.Controller
             }
         }
 
-        public void CheckNodeCompability()
+        public void CheckNodeCompatibility()
         {
             Log.Information("ConnController> Check node compatibility");
             if (mainModel.Nodes.Count == 0)
@@ -289,12 +289,12 @@ namespace TivaCUpdater.Controller
             }
             else
             {
-                var s1 = string.Empty;
+                var supportedNodesText = string.Empty;
                 foreach (var node in nodes)
                 {
-                    s1 = $"{s1} {node.NodeId}";
+                    supportedNodesText = $"{supportedNodesText} {node.NodeId}";
                 }
-                Log.Information($"ConnController> Supported nodes:{s1}");
+                Log.Information($"ConnController> Supported nodes:{supportedNodesText}");
             }
             Log.Information("ConnController> Filter regarded product codes");
             var productCodes = new List<uint>();
@@ -333,12 +333,12 @@ namespace TivaCUpdater.Controller
             }
             else
             {
-                var s2 = string.Empty;
+                var regardedProductCodesText = string.Empty;
                 foreach (var productCode in productCodes)
                 {
-                    s2 = $"{s2} {productCode.HexUInt32String()}";
+                    regardedProductCodesText = $"{regardedProductCodesText} {productCode.HexUInt32String()}";
                 }
-                Log.Information($"ConnController> Regarded product codes:{s2}");
+                Log.Information($"ConnController> Regarded product codes:{regardedProductCodesText}");
             }
             var nodeIds = new List<int>();
             foreach (var node in nodes)
@@ -365,12 +365,12 @@ namespace TivaCUpdater.Controller
                 mainModel.StatusModel.CurrentStatus = Status.TooManyNodes;
                 return;
             }
-            var s3 = string.Empty;
+            var regardedNodesText = string.Empty;
             foreach (var nodeId in nodeIds)
             {
-                s3 = $"{s3} {nodeId}";
+                regardedNodesText = $"{regardedNodesText} {nodeId}";
             }
-            Log.Information($"ConnController> Regarded nodes:{s3}");
+            Log.Information($"ConnController> Regarded nodes:{regardedNodesText}");
             // Reached only on success, so TargetNodeIds is never empty when it is set here.
             mainModel.CommModel.TargetNodeIds = nodeIds;
         }

@@ -133,7 +133,7 @@ namespace TivaCUpdater.Controller
                     }
                 }
                 _mainModel.StatusModel.UpdateProgress = 90;
-                ConnController.CheckNodeCompability();
+                ConnController.CheckNodeCompatibility();
                 _mainModel.StatusModel.UpdateProgress = 100;
 
                 //check node for possible updates
@@ -187,7 +187,7 @@ namespace TivaCUpdater.Controller
             if (r != FirmwareRetCode.OK)
                 return false;
             _updCtrl.UpdaterInfo.UpdateBinFwDescriptor(_fwData.FirmwareDescr);
-            syncFileFWDecriptorDataToUI(_mainModel.FileFirmwareDescriptor, _fwData.FirmwareDescr);
+            syncFileFWDescriptorDataToUI(_mainModel.FileFirmwareDescriptor, _fwData.FirmwareDescr);
             return true;
         }
 
@@ -549,8 +549,8 @@ namespace TivaCUpdater.Controller
         private void syncSingleNodeData(NodeModel node, UpdaterInfo updaterInfo)
         {
             //Sync Data from device to GUI
-            syncFWDecriptorDataToUI(node, updaterInfo.FwDescr);
-            syncUADecriptorDataToUI(node, updaterInfo.UaDescr);
+            syncFWDescriptorDataToUI(node, updaterInfo.FwDescr);
+            syncUADescriptorDataToUI(node, updaterInfo.UaDescr);
             node.CalrenorDeviceId = updaterInfo.Eeprom.CalrenorDeviceId;
             node.CalrenorConfigMode = updaterInfo.Eeprom.CalrenorConfigMode;
             node.SerialNumber = updaterInfo.DeviceSerialNumber;
@@ -559,7 +559,7 @@ namespace TivaCUpdater.Controller
             node.UsbConnected = updaterInfo.ShMem.IsDevFlagSet(ShMemDevFlags.UsbConnected);
         }
 
-        private void syncFWDecriptorDataToUI(NodeModel node, FirmwareDescriptor fwDescr)
+        private void syncFWDescriptorDataToUI(NodeModel node, FirmwareDescriptor fwDescr)
         {
             node.DeviceFirmwareDescriptor.Marker = fwDescr.FwDescrMarker;
             node.DeviceFirmwareDescriptor.DescrVersion = fwDescr.FwDescrVers;
@@ -572,7 +572,7 @@ namespace TivaCUpdater.Controller
             node.DeviceFirmwareDescriptor.BuildVariant = fwDescr.BuildVariant;
             node.DeviceFirmwareDescriptor.CRC = fwDescr.UaSignCrc;
         }
-        private void syncUADecriptorDataToUI(NodeModel node, UpdateAgentDescriptor uaDescr)
+        private void syncUADescriptorDataToUI(NodeModel node, UpdateAgentDescriptor uaDescr)
         {
             node.UpdateAgentDescriptor.Marker = uaDescr.UaDescrMarker;
             node.UpdateAgentDescriptor.DescrVersion = uaDescr.UaDescrVers;
@@ -583,7 +583,7 @@ namespace TivaCUpdater.Controller
             node.UpdateAgentDescriptor.UABuildVar = uaDescr.BuildVariant;
         }
 
-        private void syncFileFWDecriptorDataToUI(FileFirmwareDescriptor fileFwDescr, FirmwareDescriptor firmwareDescr)
+        private void syncFileFWDescriptorDataToUI(FileFirmwareDescriptor fileFwDescr, FirmwareDescriptor firmwareDescr)
         {
             fileFwDescr.Marker = firmwareDescr.FwDescrMarker;
             fileFwDescr.DescrVersion = firmwareDescr.FwDescrVers;

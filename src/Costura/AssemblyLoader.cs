@@ -96,12 +96,12 @@ namespace Costura
 
         private static Stream LoadStream(string fullName)
         {
-            var a = Assembly.GetExecutingAssembly();
+            var executingAssembly = Assembly.GetExecutingAssembly();
             // Resources ending in .compressed hold deflate data. They are inflated completely into
             // a MemoryStream, so the caller can rely on Length.
             if (fullName.EndsWith(".compressed"))
             {
-                using (var resourceStream = a.GetManifestResourceStream(fullName))
+                using (var resourceStream = executingAssembly.GetManifestResourceStream(fullName))
                 using (var deflateStream = new DeflateStream(resourceStream, CompressionMode.Decompress))
                 {
                     var memStream = new MemoryStream();
@@ -114,7 +114,7 @@ namespace Costura
 
             // Other resources are returned unchanged. The result is null when no resource has that
             // name.
-            return a.GetManifestResourceStream(fullName);
+            return executingAssembly.GetManifestResourceStream(fullName);
         }
 
         private static Stream LoadStream(Dictionary<string, string> resourceNames, string name)

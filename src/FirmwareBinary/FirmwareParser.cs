@@ -202,10 +202,10 @@ namespace TivaCUpdater.FirmwareBinary
                         fwDescrArray[i] = IntConverter.Conv4BytesToUInt32(block.Data[idx + i * 4 + 3], block.Data[idx + i * 4 + 2], block.Data[idx + i * 4 + 1],
                           block.Data[idx + i * 4]);
                     }         
-                    FirmwareDescriptor headerTemp = new FirmwareDescriptor(fwDescrArray);
-                    if (headerTemp.IsFwDescrValid())
+                    FirmwareDescriptor descrCandidate = new FirmwareDescriptor(fwDescrArray);
+                    if (descrCandidate.IsFwDescrValid())
                     {
-                        fwDescr = headerTemp;
+                        fwDescr = descrCandidate;
                         return FwParserRetCode.OK;
                     }
                 }

@@ -215,14 +215,14 @@ namespace TivaCUpdater.Updater.Data
                 // Each stage keeps exact matches only. A wildcard row survives a stage only when
                 // the value asked for is 0xFFFF itself. Wildcard rows are used as a fallback only
                 // when a stage leaves nothing, never when it leaves several.
-                List<CalrenorDeviceEntry> deviceByBuildVariant = filterCalrenorDevicesByBuildVariant(filteredDevices, buildVariant);
-                log += ", filter by BuildVariant: " + deviceByBuildVariant.Count + " entries";
+                List<CalrenorDeviceEntry> filteredDevicesByBuildVariant = filterCalrenorDevicesByBuildVariant(filteredDevices, buildVariant);
+                log += ", filter by BuildVariant: " + filteredDevicesByBuildVariant.Count + " entries";
 
                 // As fast as possible, nothing to do if only one fish is left
-                if (deviceByBuildVariant.Count == 1)
-                    return deviceByBuildVariant[0];
+                if (filteredDevicesByBuildVariant.Count == 1)
+                    return filteredDevicesByBuildVariant[0];
                 // Filter returned nothing, fall back to the wildcard entry.
-                if (deviceByBuildVariant.Count == 0)
+                if (filteredDevicesByBuildVariant.Count == 0)
                 {
                     // Takes the first row in table order whose BuildVariant is the wildcard. If
                     // there is none, the method does not return here. The next stages then run on
@@ -238,7 +238,7 @@ namespace TivaCUpdater.Updater.Data
                 // Example: 0x0CAA with 0xC9 narrows to 18 rows. Device ID 0x14 leaves "CLSP
                 // Joystick". An unlisted ID such as 0x99 falls back to "BLDC Drive", the first row
                 // with a wildcard device ID.
-                List<CalrenorDeviceEntry> filteredDevicesByCalrenorDeviceId = filterCalrenorDevicesByCalrenorDeviceId(deviceByBuildVariant, calrenorDeviceId);
+                List<CalrenorDeviceEntry> filteredDevicesByCalrenorDeviceId = filterCalrenorDevicesByCalrenorDeviceId(filteredDevicesByBuildVariant, calrenorDeviceId);
                 log += ", filter by CalrenorDeviceId: " + filteredDevicesByCalrenorDeviceId.Count + " entries";
 
                 // As fast as possible, nothing to do if only one fish is left
@@ -249,7 +249,7 @@ namespace TivaCUpdater.Updater.Data
                 {
                     // The fallback searches the build-variant survivors only, not every row with
                     // this product code.
-                    foreach (var device in deviceByBuildVariant)
+                    foreach (var device in filteredDevicesByBuildVariant)
                     {
                         if (CalrenorDeviceIdAny == device.CalrenorDeviceId)
                             return device;

@@ -57,7 +57,7 @@ namespace TivaCUpdater.Updater.Model
       public ushort BootFlags { get; }
       public ushort BootReason { get; }
 
-      public ushort FwFatalErorrs { get; }
+      public ushort FwFatalErrors { get; }
       public ushort DevFlags { get; }
 
       public ushort FaultBootCounter { get; }
@@ -86,7 +86,7 @@ namespace TivaCUpdater.Updater.Model
          this.FwBootCounter = 0;
          this.BootFlags = 0;
          this.BootReason = 0;
-         this.FwFatalErorrs = 0;
+         this.FwFatalErrors = 0;
          this.DevFlags = 0;
          this.FaultBootCounter = 0;
          this.Reserved1 = 0;
@@ -104,7 +104,7 @@ namespace TivaCUpdater.Updater.Model
          this.FwBootCounter = fwBootCounter;
          this.BootFlags = bootFlags;
          this.BootReason = bootReason;
-         this.FwFatalErorrs = fwFatalErrors;
+         this.FwFatalErrors = fwFatalErrors;
          this.DevFlags = devFlags;
          this.FaultBootCounter = faultBootCounter;
          this.Reserved1 = reserved1;
@@ -158,7 +158,7 @@ namespace TivaCUpdater.Updater.Model
 
       public bool IsShMemFwFatalErrorFlagSet(ShMemFwFatalError flag)
       {
-         return (this.FwFatalErorrs & (ushort)flag) == (ushort)flag;
+         return (this.FwFatalErrors & (ushort)flag) == (ushort)flag;
       }
 
       public bool IsDevFlagSet(ShMemDevFlags flag)
@@ -187,7 +187,7 @@ namespace TivaCUpdater.Updater.Model
                  ^ this.FwBootCounter
                  ^ this.BootFlags
                  ^ this.BootReason
-                 ^ this.FwFatalErorrs
+                 ^ this.FwFatalErrors
                  ^ this.DevFlags
                  ^ this.FaultBootCounter
                  ^ this.Reserved1
@@ -298,7 +298,7 @@ namespace TivaCUpdater.Updater.Model
             strRet += " (" + this.getBootReasonString((ShMemBootReason)this.BootReason) + ")";
          }
 
-         strRet += ", FwFatalErorrs=" + Utils.IntConverter.HexUInt16String(this.FwFatalErorrs);
+         strRet += ", FwFatalErorrs=" + Utils.IntConverter.HexUInt16String(this.FwFatalErrors);
          if (isValid)
          {
             string fwFatalErrors = string.Empty;
@@ -330,7 +330,7 @@ namespace TivaCUpdater.Updater.Model
             // ones list only the known names.
             if (string.IsNullOrEmpty(fwFatalErrors))
             {
-               if (this.FwFatalErorrs == 0)
+               if (this.FwFatalErrors == 0)
                {
                   fwFatalErrors = "none";
                }
