@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using VelbeFen.Communication;
 using Serilog;
+using TivaCUpdater.FirmwareBinary;
 using TivaCUpdater.Model;
 using TivaCUpdater.Model.Enum;
 using TivaCUpdater.Updater.Data;
@@ -18,12 +19,12 @@ namespace TivaCUpdater.Controller
         private const int NODE_ID_MAX = 127;
         public const int DEFAULT_SDO_TIMEOUT = 100;
         // status values from here on denote a failure
-        private const int STATUS_ERROR_MIN = 1024;
+        private const int STATUS_ERROR_MIN = (int)Status.FatalErrorCategory;
         /// <summary>
         /// Compared with the value read from object 0x1018 sub-index 1; nodes reporting any other
         /// value are skipped.
         /// </summary>
-        private const uint VENDOR_ID = 0x1A1;
+        private const uint VENDOR_ID = CalrenorDevices.CalrenorVendorId;
 
         private readonly MainModel mainModel;
 
@@ -124,7 +125,7 @@ namespace TivaCUpdater.Controller
             {
                 UInt16 buildVariant = node.DeviceFirmwareDescriptor.BuildVariant;
                 // Both 0 and UInt16.MaxValue count as unset and match any variant.
-                if (buildVariant == UInt16.MaxValue || buildVariant == 0)
+                if (buildVariant == FirmwareData.UNDEFINED_BUILD_VARIANT || buildVariant == FirmwareData.UNSPECIFIED_BUILD_VARIANT)
                 {
                     Log.Warning("ConnController> Node " + node.NodeID + " has an undefined/unspecified build variant, which is compatible by default");
                 }

@@ -30,6 +30,8 @@ namespace TivaCUpdater.FirmwareBinary
 		{
 			DATA = 0,
 			EOF = 1,
+			EXTSEGADDR = 2,
+			STARTSEGADDR = 3,
 			EXTADDR = 4,
 			/// <summary>
 			/// Record types 0x80 to 0x82 are additions beyond standard Intel HEX.
@@ -145,8 +147,8 @@ namespace TivaCUpdater.FirmwareBinary
 						break;
 
 					// ignored record types. extended segment address and start segment address.
-					case RecordType.EOF + 1:
-					case RecordType.EOF + 2:
+					case RecordType.EXTSEGADDR:
+					case RecordType.STARTSEGADDR:
 						break;
 				}
 			}

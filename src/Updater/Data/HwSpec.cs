@@ -20,7 +20,7 @@ namespace TivaCUpdater.Updater.Data
         {
             // Only family 0x00 is recognised. Any other family, class or part number maps to
             // CID_UNKNOWN.
-            if (devId.Family == 0x00)
+            if (devId.Family == Family.F_TC_Series)
             {
                 switch (devId.DeviceClass)
                 {
