@@ -171,8 +171,7 @@ namespace TivaCUpdater.Communication
             if (code != CommRetCode.OK)
                 return code;
 
-            code = SdoWrite(nodeId, ObjIdx.EepromRawAcc, 1, data, DEFAULT_SDO_TIMEOUT);
-            return code;
+            return SdoWrite(nodeId, ObjIdx.EepromRawAcc, 1, data, DEFAULT_SDO_TIMEOUT);
         }
 
         /// <summary>

@@ -156,7 +156,7 @@ namespace TivaCUpdater.Controller
         {
             Log.Information("ConnController> Search USB devices");
             HidDevice[] usbDevices = CommUsbHid.FindCALRENORDevices(false).ToArray();
-            var numOfDevs = usbDevices.Count();
+            var numOfDevs = usbDevices.Length;
             // Exactly one USB device must be present; in every other case targetDevice keeps its
             // previous value.
             if (numOfDevs > 1)

@@ -102,7 +102,7 @@ namespace TivaCUpdater.Controller
                 // reach 38 and are then set to 50.
                 _mainModel.StatusModel.UpdateProgress = 50;
                 //Set all nodes into UA
-                if(nodesToPutInUa.Count() > 0)
+                if(nodesToPutInUa.Count > 0)
                 {
                     putNodesIntoUpdateAgent(nodesToPutInUa);
                     _mainModel.StatusModel.UpdateProgress = 60;
@@ -177,10 +177,9 @@ namespace TivaCUpdater.Controller
             // UpdateBinFwDescriptor below is reached only after both the lookup and the
             // verification succeed.
             _updCtrl.UpdaterInfo.InvalidateBinFwDescriptor();
-            FirmwareRetCode r;
             // The out parameter always replaces _fwData, even when the lookup fails. Any earlier
             // selection is lost, and CheckHelpFiles has to allow for null.
-            r = FirmwareController.GetLatestCompatibleFirmware(productCode, buildVariant, _updCtrl.UpdaterInfo.MemMap, out _fwData);
+            FirmwareRetCode r = FirmwareController.GetLatestCompatibleFirmware(productCode, buildVariant, _updCtrl.UpdaterInfo.MemMap, out _fwData);
             if (r != FirmwareRetCode.OK)
                 return false;
             r = FirmwareController.VerifyFirmware(_fwData, _updCtrl.UpdaterInfo.MemMap);
@@ -525,7 +524,7 @@ namespace TivaCUpdater.Controller
             var putDevicesInNm = false;
             foreach (var node in _mainModel.Nodes)
             {
-                if (node.InUa == true)
+                if (node.InUa)
                 {
                     putDevicesInNm = true;
                     break;

@@ -83,9 +83,7 @@ namespace TivaCUpdater.FirmwareBinary
 
 			foreach (var fileLine in fileBinLines)
 			{
-				RecordType recordType = fileLine.recType;
-
-				switch (recordType)
+				switch (fileLine.recType)
 				{
 					// data record. store blocks of linear data as chunks
 					case RecordType.DATA:
@@ -179,13 +177,11 @@ namespace TivaCUpdater.FirmwareBinary
 					line.data = new List<byte>();
 
 					// get next hex line
-					bool retOk = getHexLine(fileData, ref offset, ref line);
-					if (!retOk)
+					if (!getHexLine(fileData, ref offset, ref line))
 						return RetCode.MALFORMED_HEX_BIN;
 
 					// verify checksum
-					bool checkOk = verifyChecksum(ref line);
-					if (!checkOk)
+					if (!verifyChecksum(ref line))
 						return RetCode.INVALID_CHECKSUM;
 
 					// check end of file consistency
@@ -210,7 +206,7 @@ namespace TivaCUpdater.FirmwareBinary
 					// check initialization vector consistency
 					else if (line.recType == RecordType.ENCR_IV)
 					{
-						if (line.byteCount != 4 || line.addrL != 0 || initVectorFlag == true)
+						if (line.byteCount != 4 || line.addrL != 0 || initVectorFlag)
 							return RetCode.INVALID_ENCR_INIT_VECTOR;
 						else
 							initVectorFlag = true;

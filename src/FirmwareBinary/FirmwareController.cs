@@ -105,7 +105,7 @@ namespace TivaCUpdater.FirmwareBinary
 						Log.Warning("FirmwareController> Firmware binary compatibility can't be verified: FwVersion=" + Utils.StringHelper.GetFwVersionString(firmwareData.FirmwareDescr.FwVersion, Updater.Data.CalrenorDevices.GetVersionVariant(productCode, buildVariant)) +
 								 ", BuildTimestamp=" + Utils.StringHelper.GetTimestampString(firmwareData.FirmwareDescr.BuildTimestamp));
 					}
-					else if ((buildVariant == firmwareDesc.BuildVariant))
+					else if (buildVariant == firmwareDesc.BuildVariant)
 					{
 						firmwareData.FirmwareDescr = firmwareDesc;
 						compatibleFirmware.Add(firmwareData);

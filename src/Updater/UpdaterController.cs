@@ -138,7 +138,7 @@ namespace TivaCUpdater.Updater
 
             if (!this.UpdaterInfo.UaDescr.IsUaDescrValid())
             {
-                Log.Error(("UpdaterController> Invalid UA descriptor"));
+                Log.Error("UpdaterController> Invalid UA descriptor");
                 return UpdaterRetCode.INVALID_UA_DESCR;
             }
             if (!this.UpdaterInfo.UaDescr.IsUaVersSupported())
@@ -174,7 +174,7 @@ namespace TivaCUpdater.Updater
             {
                 if (!this.UpdaterInfo.FwDescr.IsFwDescrValid())
                 {
-                    Log.Error(("UpdaterController> Invalid FW descriptor"));
+                    Log.Error("UpdaterController> Invalid FW descriptor");
                     return UpdaterRetCode.INVALID_FW_DESCR;
                 }
                 if (!this.UpdaterInfo.FwDescr.IsFwDescrVersSupported())

@@ -76,12 +76,10 @@ namespace TivaCUpdater.Updater.Model
 
         public override string ToString()
         {
-            string val = "Device ID: Family=" + Family.ToString() +
+            return "Device ID: Family=" + Family.ToString() +
                 ", DeviceClass=" + DeviceClass.ToString() +
                 ", PartNumber=" + PartNumber.ToString() +
                 ", Revision=" + MajorRevision + "." + MinorRevision;
-
-            return val;
         }
     }
 

@@ -121,7 +121,7 @@ namespace TivaCUpdater.Updater.Model
         /// </summary>
         public string GetInfo()
         {
-            string str = "EEPROM info: " +
+            return "EEPROM info: " +
                 "EepromMapVersion=" + IntConverter.HexUInt16String(EepromMapVersion) +
                 ", EepromMarker=" + IntConverter.HexUInt16String(EepromMarker) +
                 ", Guid=" + IntConverter.HexUInt32String(Guid) +
@@ -136,8 +136,6 @@ namespace TivaCUpdater.Updater.Model
                 ", TotalOpTime=" + IntConverter.HexUInt32String(TotalOpTime) +
                 ", MinFwVers=" + IntConverter.HexUInt16String(MinFwVers) +
                 ", MaxFwVers=" + IntConverter.HexUInt16String(MaxFwVers);
-
-            return str;
         }
 
 

@@ -75,7 +75,7 @@ namespace TivaCUpdater.Updater.Model
 
         public override string ToString()
         {
-            string memMap = "Memory map: " +
+            return "Memory map: " +
                 "UaStartAddr=" + IntConverter.HexUInt32String(UaStartAddr) + ", " +
                 "UaSize=" + IntConverter.HexUInt32String(UaSize) + ", " +
                 "FwStartAddr=" + IntConverter.HexUInt32String(FwStartAddr) + ", " +
@@ -86,8 +86,6 @@ namespace TivaCUpdater.Updater.Model
                 "FwVectorsSize=" + IntConverter.HexUInt32String(FwVectorsSize) + ", " +
                 "FwDescrAddr=" + IntConverter.HexUInt32String(FwDescrAddr) + ", " +
                 "FwDescrSize=" + IntConverter.HexUInt32String(FwDescrSize);
-            
-            return memMap;
         }
     }
 

@@ -31,13 +31,11 @@ namespace TivaCUpdater.Updater.Model
         }
         public override string ToString()
         {
-            string val = "Identity object: " +
+            return "Identity object: " +
                 "VendorId=" + IntConverter.HexUInt32String(VendorId) + ", " +
                 "ProductCode=" + IntConverter.HexUInt32String(ProductCode) + ", " +
                 "RevisionNr=" + IntConverter.HexUInt32String(RevisionNr) + ", " +
                 "SerialNr=" + IntConverter.HexUInt32String(SerialNr);
-
-            return val;
         }
     }
 

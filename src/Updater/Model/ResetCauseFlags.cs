@@ -40,7 +40,7 @@ namespace TivaCUpdater.Updater.Model
 
         public override string ToString()
         {
-            string flagsInfo = "Reset cause flags: " +
+            return "Reset cause flags: " +
                 "EXT=" + Ext.ToString() + ", " +
                 "POR=" + Por.ToString() + ", " +
                 "BOR=" + Bor.ToString() + ", " +
@@ -49,8 +49,6 @@ namespace TivaCUpdater.Updater.Model
                 "WDT1=" + Wdt1.ToString() + ", " +
                 "HSSR=" + Hssr.ToString() + ", " +
                 "MOSCF=" + Moscf.ToString();
-
-            return flagsInfo;
         }
 
         public enum ResetCauseMask : UInt32
