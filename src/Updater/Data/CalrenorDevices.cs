@@ -64,7 +64,7 @@ namespace TivaCUpdater.Updater.Data
             new CalrenorDeviceEntry(0xFFFFFFFF, BuildVariantAny, CalrenorDeviceIdAny, CalrenorConfigModeAny, new UpdateAttr("Unknown Device", FwVersionVariant.MajorMinor, ProdCodeAttr.None, PostUpdateRoutine.None))
         };
 
-        // The CALRENOR vendor ID. FIRMWARE_SPEC "the 4-byte CALRENOR vendor ID is set to 0x000001A1"
+        // The 4-byte CALRENOR vendor ID.
         public const uint CalrenorVendorId = 0x000001A1;
         /// <summary>
         /// Same value as HwSpec.UaProductCode, so keep the two in step. No table row carries this

@@ -68,7 +68,7 @@ namespace TivaCUpdater.Updater.Data
             // 0x40000.
             if (ChipId.CID_123FH6PM == chipId)
             {
-                return new FlashMemMap // **** UPDATE_AGENT_HW_SPEC ****
+                return new FlashMemMap
                 (
                     0x00000000, 0x00005800, 0x00005800,
                     0x0003A800, 0x0000026C, 0x00000020,
@@ -78,7 +78,7 @@ namespace TivaCUpdater.Updater.Data
             }
             else if (ChipId.CID_123GH6PGE == chipId)
             {
-                return new FlashMemMap // **** UPDATE_AGENT_HW_SPEC ****
+                return new FlashMemMap
                 (
                     0x00000000, 0x00005800, 0x00005800,
                     0x0003A800, 0x0000026C, 0x00000020,
@@ -88,7 +88,7 @@ namespace TivaCUpdater.Updater.Data
             }
             else if (ChipId.CID_123GH6PM == chipId)
             {
-                return new FlashMemMap // **** UPDATE_AGENT_HW_SPEC ****
+                return new FlashMemMap
                 (
                     0x00000000, 0x00005800, 0x00005800,
                     0x0003A800, 0x0000026C, 0x00000020,
@@ -100,7 +100,7 @@ namespace TivaCUpdater.Updater.Data
             {
                 // The two 1294 parts differ only in the fourth value. The second and fourth values
                 // sum to 0x100000 here and 0x80000 for KCPDT.
-                return new FlashMemMap // **** UPDATE_AGENT_HW_SPEC ****
+                return new FlashMemMap
                 (
                     0x00000000, 0x0000C000, 0x0000C000,
                     0x000F4000, 0x00000208, 0x00000020,
@@ -110,7 +110,7 @@ namespace TivaCUpdater.Updater.Data
             }
             else if (ChipId.CID_1294KCPDT == chipId)
             {
-                return new FlashMemMap // **** UPDATE_AGENT_HW_SPEC ****
+                return new FlashMemMap
                 (
                     0x00000000, 0x0000C000, 0x0000C000,
                     0x00074000, 0x00000208, 0x00000020,

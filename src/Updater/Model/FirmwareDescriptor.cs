@@ -52,7 +52,7 @@ namespace TivaCUpdater.Updater.Model
         public UInt16 Reserved3 { get; }          // [09]: Currently not used.
         public UInt16 Reserved4 { get; }          // [10]: Currently not used.
         public UInt16 Reserved5 { get; }          // [10]: Currently not used.
-        public UInt32 UaSignCrc { get; }          // [11]: User Agent signature: CRC-32 over FwDescrMarker down to UaSignMarker (i.e. [00..10])
+        public UInt32 UaSignCrc { get; }          // [11]: Update Agent signature: CRC-32 over FwDescrMarker down to UaSignMarker (i.e. [00..10])
 
         /// <summary>
         /// Defaults to twelve zero words. Since 0 is not the valid marker, IsFwDescrValid is false
@@ -84,7 +84,7 @@ namespace TivaCUpdater.Updater.Model
 
             this.ProductCode = descrVal[3];                // [03]: Product Code; 0xFFFFFFFF if not necessary or unassigned.
             this.FwStartAddr = descrVal[4];              // [04]: Application start address (as defined in FLSH_MAP_CFG__FIRMWARE__VECTORS_ADDR). Must be kept in sync with StartAddress.
-            this.FwSize = descrVal[5];                   // [05]: Application size (as defined in MCU__CFG__FWDESCR__FLASH_END__DATA_ADDRESS)
+            this.FwSize = descrVal[5];                   // [05]: Application size (as defined in MCU_CFG_FWDESCR__FLASH_END__DATA_ADDR)
             this.HwFeatures = descrVal[6];                 // [06]: Bitfield with supported features like "eeprom-var1", etc.
             this.BuildTimestamp = descrVal[7];             // [07]: Build date/time, Unix-time, UTC, 0xFFFFFFFF if unassigned.
 
@@ -97,7 +97,7 @@ namespace TivaCUpdater.Updater.Model
             this.Reserved4 = (UInt16)(descrVal[10]);        // [10]: Currently not used.
             this.Reserved5 = (UInt16)(descrVal[10] >> 16);    // [10]: Currently not used.
 
-            this.UaSignCrc = descrVal[11];             // [11]: User Agent signature: CRC-32 over FwDescrMarker down to UaSignMarker (i.e. [00..10])
+            this.UaSignCrc = descrVal[11];             // [11]: Update Agent signature: CRC-32 over FwDescrMarker down to UaSignMarker (i.e. [00..10])
         }
 
         /// <summary>
